@@ -31,6 +31,7 @@ public sealed class Images : IDisposable
     public string Iso(bool joliet = true)
     {
         var iso = Path.Combine(Dir, joliet ? "joliet.iso" : "plain.iso");
+        if (File.Exists(iso)) return iso;
         var p = Process.Start(new ProcessStartInfo("genisoimage",
             $"-quiet {(joliet ? "-J " : "")}-o \"{iso}\" \"{Path.Combine(Dir, "tree")}\"") { UseShellExecute = false })!;
         p.WaitForExit();

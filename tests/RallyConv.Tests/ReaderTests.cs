@@ -20,7 +20,7 @@ public class ReaderTests
     {
         using var img = new Images();
         var pcm = Images.Pcm(2, 1);
-        var bin = img.Bin("big.bin", 1, pcm);
+        img.Bin("big.bin", 1);
         File.WriteAllBytes(Path.Combine(img.Dir, "big.raw"), pcm);
         var cue = img.Cue("big.cue", $"FILE \"big.bin\" BINARY\nTRACK 01 MODE1/2352\nINDEX 01 00:00:00\n" +
             $"FILE \"big.raw\" MOTOROLA\nTRACK 02 AUDIO\nINDEX 01 00:00:00\n");
