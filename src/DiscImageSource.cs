@@ -17,7 +17,8 @@ public sealed class DiscImageSource : GameSource
         // An image with no data track makes First throw, so no source is built.
         var dataTrack = cue.Tracks.First(t => !t.Audio);
         _data = new FileSectorSource(dataTrack.File, dataTrack.Index1, dataTrack.SectorSize);
-        _iso = new Iso9660(_data);
+        try { _iso = new Iso9660(_data); }
+        catch { _data.Dispose(); throw; }
         foreach (var f in _iso.Files)
             if (f.Path.StartsWith("SRALLY/", StringComparison.OrdinalIgnoreCase))
                 _game[f.Path[(GameDir.Length + 1)..]] = f;

@@ -19,7 +19,7 @@ public sealed class FileSectorSource : ISectorSource
     private readonly FileStream _f;
     private readonly long _start;
     private readonly int _size;   // 2048 for .ISO, 2336, or 2352
-    private readonly int _skip;   // the user data offset within a sector (0 for plain 2048 streams)
+    private readonly int _skip;   // the user data offset within a sector (0 for plain 2048 streams, 8 for 2336)
 
     /// <summary>
     /// A sector stream starting at <paramref name="startSector"/>. For raw 2352-byte sectors the mode byte
@@ -31,7 +31,7 @@ public sealed class FileSectorSource : ISectorSource
         _size = sectorSize;
         // A byte offset, not a sector number.
         _start = startSector * sectorSize;
-        _skip = 0;
+        _skip = sectorSize == 2336 ? 8 : 0;
 
         if (sectorSize == 2352)
         {

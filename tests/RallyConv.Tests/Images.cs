@@ -39,7 +39,8 @@ public sealed class Images : IDisposable
         return iso;
     }
 
-    /// <summary>The ISO's sectors as raw 2352-byte Mode 1 or Mode 2 sectors, then the audio.</summary>
+    /// <summary>The ISO's sectors as raw 2352-byte Mode 1 or Mode 2 sectors (mode 2336: Mode 2 without
+    /// the 16-byte sync and header), then the audio.</summary>
     public string Bin(string name, int mode, params byte[][] audio)
     {
         var iso = File.ReadAllBytes(Iso());
@@ -50,8 +51,8 @@ public sealed class Images : IDisposable
             var raw = new byte[2352];
             for (int i = 1; i < 11; i++) raw[i] = 0xFF;
             raw[15] = (byte)mode;
-            Array.Copy(iso, s * 2048, raw, mode == 2 ? 24 : 16, 2048);
-            f.Write(raw, 0, raw.Length);
+            Array.Copy(iso, s * 2048, raw, mode == 1 ? 16 : 24, 2048);
+            f.Write(raw, mode == 2336 ? 16 : 0, mode == 2336 ? 2336 : raw.Length);
         }
         foreach (var a in audio) f.Write(a, 0, a.Length);
         return bin;

@@ -31,6 +31,16 @@ public class ReaderTests
     }
 
     [Fact]
+    public void Mode2TracksOf2336ByteSectorsAreReadPastTheSubheader()
+    {
+        using var img = new Images();
+        img.Bin("m2.bin", 2336);
+        var cue = img.Cue("m2.cue", "FILE \"m2.bin\" BINARY\nTRACK 01 MODE2/2336\nINDEX 01 00:00:00\n");
+        using var src = new DiscImageSource(CueSheet.Parse(cue), _ => { });
+        Assert.Equal(Images.Game["MODELS/CAR.DAT"], src.ReadGameFile("MODELS/CAR.DAT"));
+    }
+
+    [Fact]
     public void CueSheetsNamingAMissingFileOrNoDataTrackAreRefused()
     {
         using var img = new Images();
