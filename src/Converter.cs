@@ -66,7 +66,7 @@ public sealed class Converter
         try
         {
             // Only a file whose whole name is RALLY.EXE counts, in any case.
-            var exe = src.GameFiles().FirstOrDefault(f => f.Equals("RALLY.EXE", StringComparison.OrdinalIgnoreCase))
+            var exe = src.GameFiles().FirstOrDefault(f => f.Equals(GameSource.ExeName, StringComparison.OrdinalIgnoreCase))
                 ?? throw new FileNotFoundException("The game's exe (SRALLY\\RALLY.EXE) is not on this disc.");
             md5 = Md5Hex(src.ReadGameFile(exe));
             Log($"RALLY.EXE: md5 {md5}");
@@ -106,7 +106,7 @@ public sealed class Converter
         var targets = new HashSet<string>(patches.Select(p => p.Target), StringComparer.OrdinalIgnoreCase);
 
         // 1. every game file on the disc the patch does not replace, as it is.
-        var copies = src.GameFiles().Where(f => !targets.Contains(f) && !f.Equals("RALLY.EXE", StringComparison.OrdinalIgnoreCase)).ToList();
+        var copies = src.GameFiles().Where(f => !targets.Contains(f) && !f.Equals(GameSource.ExeName, StringComparison.OrdinalIgnoreCase)).ToList();
         Log($"Copying {copies.Count} game files...");
         for (int i = 0; i < copies.Count; i++)
         {
@@ -161,7 +161,7 @@ public sealed class Converter
             Write(dest, hit.Target, made);
             madeFiles++;
             if (hit.Target.Equals(PortExe, StringComparison.OrdinalIgnoreCase))
-                Log($"  {PortExe}: ok (md5 {Md5Hex(made)}, from the disc's {"RALLY.EXE"})");
+                Log($"  {PortExe}: ok (md5 {Md5Hex(made)}, from the disc's {GameSource.ExeName})");
             // Patching fills 25-40%, every 10th target: 50 of 100 gives 25 + 50*15/100 = 32.
             if (++done % 10 == 0) Progress(25 + done * 15 / byTarget.Count, "Adding the Direct3D patch");
         }

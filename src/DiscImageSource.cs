@@ -20,7 +20,7 @@ public sealed class DiscImageSource : GameSource
         try { _iso = new Iso9660(_data); }
         catch { _data.Dispose(); throw; }
         foreach (var f in _iso.Files)
-            if (f.Path.StartsWith("SRALLY/", StringComparison.OrdinalIgnoreCase))
+            if (f.Path.StartsWith(GameDir + "/", StringComparison.OrdinalIgnoreCase))
                 _game[f.Path[(GameDir.Length + 1)..]] = f;
 
         foreach (var t in cue.Tracks.Where(t => t.Audio))

@@ -192,7 +192,7 @@ public sealed class MainForm : Form
         if (output.Length == 0) { MessageBox.Show(this, "Choose an output folder.", Text); return; }
         // This is the folder the converter fills. An empty or missing folder is overwritten
         // without asking.
-        var dest = Path.Combine(output, "data", "segarallychpc");
+        var dest = Path.Combine(output, "data", Converter.DataDir);
         if (Directory.Exists(dest) && Directory.EnumerateFileSystemEntries(dest).Any() &&
             MessageBox.Show(this, $"{dest} already has files. Replace them?", Text, MessageBoxButtons.YesNo) != DialogResult.Yes)
             return;
