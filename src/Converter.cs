@@ -171,24 +171,24 @@ public sealed class Converter
         foreach (var (dst, srcs) in Aliases)
         {
             // Looks in the output folder, ignoring case, not on the disc.
-            if (OnDisc(dst)) continue;
-            var o = srcs.FirstOrDefault(OnDisc);
+            if (InOutput(dst)) continue;
+            var o = srcs.FirstOrDefault(InOutput);
             if (o == null) { Log($"WARNING: {dst} is missing."); continue; }
             // Moved rather than copied, so only the 8.3 name remains.
-            var data = File.ReadAllBytes(Disk(o));
-            File.Delete(Disk(o));
+            var data = File.ReadAllBytes(OutputPath(o));
+            File.Delete(OutputPath(o));
             File.WriteAllBytes(Path.Combine(dest, dst), data);
             Log($"  {dst.Replace('\\', '/')}: from {Path.GetFileName(o)}");
         }
 
-        bool OnDisc(string rel)
+        bool InOutput(string rel)
         {
             var p = Path.Combine(dest, rel);
             var dir = Path.GetDirectoryName(p)!;
             return Directory.Exists(dir) && Directory.GetFiles(dir).Any(f =>
                 string.Equals(Path.GetFileName(f), Path.GetFileName(p), StringComparison.OrdinalIgnoreCase));
         }
-        string Disk(string rel) => Path.Combine(dest, rel);
+        string OutputPath(string rel) => Path.Combine(dest, rel);
 
         Progress(40, "Game files ready");
 

@@ -166,18 +166,18 @@ public sealed class MainForm : Form
         {
             var conv = new Converter { Log = Log };
             // Reading a large image off the UI thread keeps the window responsive.
-            var (ok, msg) = await Task.Run(() =>
+            var (ok, md5) = await Task.Run(() =>
             {
                 // The source is disposed at once. Only the exe's md5, or null, is kept for the
                 // message.
                 using var src = conv.OpenAndCheck(path, out var md5);
                 return (src != null, md5);
             });
-            // On success msg is the md5 that names the disc in CdExes. A lookup failure falls to
+            // On success md5 is the one that names the disc in CdExes. A lookup failure falls to
             // the catch below.
             SetCheck(ok,
-                ok ? $"Retail CD exe found: {Converter.CdExes[msg]} (md5 {msg})"
-                   : "Not a retail CD's RALLY.EXE" + (msg != null ? $" (md5 {msg})" : ""));
+                ok ? $"Retail CD exe found: {Converter.CdExes[md5]} (md5 {md5})"
+                   : "Not a retail CD's RALLY.EXE" + (md5 != null ? $" (md5 {md5})" : ""));
         }
         catch (Exception ex) { SetCheck(false, ex.Message); }
     }
