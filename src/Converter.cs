@@ -58,7 +58,7 @@ public sealed class Converter
 
     /// <summary>Opens a source and checks it is a retail Sega Rally Championship PC CD. Returns the source with
     /// its region set, or null.</summary>
-    public GameSource OpenAndCheck(string input, out string? md5)
+    public GameSource? OpenAndCheck(string input, out string? md5)
     {
         // Stays null when RALLY.EXE is missing and the exception propagates.
         md5 = null;
@@ -84,7 +84,7 @@ public sealed class Converter
             // Unrecognised sources are disposed here, so the caller gets null and must not dispose
             // again.
             src.Dispose();
-            return null!;
+            return null;
         }
         catch
         {
